@@ -249,7 +249,7 @@ namespace WhatsAppClientApp.Classes.Core
                 }
 
                 _driver = new ChromeDriver(_service, chromeOptions);
-                _driver.Navigate().GoToUrl("https://web.whatsapp.com");
+                _driver.Navigate().GoToUrl(SettingsManager.WhatsAppWebUrl);
 
                 // --- Step 2: Bounded QR Code Polling ---
                 WebDriverWait wait = new WebDriverWait(_driver, TimeSpan.FromSeconds(SettingsManager.WhatsAppWebLoadTimeSeconds));
@@ -447,7 +447,7 @@ namespace WhatsAppClientApp.Classes.Core
                 string uniqueIdentifier = "##" + DateTime.Now.ToString("yyyyMMddHHmmss") + "##";
                 string encryptedMessage = message + " \n" + uniqueIdentifier;
                 // The phone number goes into the URL as given; the message and token are escaped.
-                string url = $"https://web.whatsapp.com/send?phone={phoneNumber}&text=" + Uri.EscapeDataString(encryptedMessage);
+                string url = $"{SettingsManager.WhatsAppWebUrl}/send?phone={phoneNumber}&text=" + Uri.EscapeDataString(encryptedMessage);
 
                 _driver.Navigate().GoToUrl(url);
 
