@@ -3,6 +3,7 @@
 # ordinary user (Chromium refuses to run as root).
 set -euo pipefail
 cd "$(dirname "$0")/.."
+dotnet build stubs/SqlServer/SqlServer.csproj
 dotnet build tests/WhatsAppClientApp.Tests.csproj
 out=tests/bin/Debug/net48
 run=(xvfb-run -a -s "-screen 0 1024x768x24" mono "$out/xunit.console.exe" "$out/WhatsAppClientApp.Tests.dll")
