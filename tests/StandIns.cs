@@ -16,9 +16,9 @@ public sealed class StandIn : IDisposable
     private readonly Process _process;
     public int Port { get; }
 
-    public StandIn(string program, string arguments)
+    public StandIn(string program, string arguments, int port = 0)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();

@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 dotnet build stubs/SqlServer/SqlServer.csproj
 dotnet build tests/WhatsAppClientApp.Tests.csproj
 out=tests/bin/Debug/net48
+bash stubs/chrome-install.sh "$out/Drivers"
 run=(xvfb-run -a -s "-screen 0 1024x768x24" mono "$out/xunit.console.exe" "$out/WhatsAppClientApp.Tests.dll")
 if [ "$(id -u)" = 0 ]; then
     exec unshare --user --map-user=1000 --map-group=1000 "${run[@]}"
