@@ -147,7 +147,9 @@ namespace WhatsAppClientApp
             using (var dialog = new Form { Text = LocalizationHelper.GetLocalizedText("WhatsAppWaitingForQr"), Icon = Icon, ClientSize = new Size(300, 340), FormBorderStyle = FormBorderStyle.FixedDialog })
             {
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40 };
-                buttons.Controls.Add(new Button { Text = "OK", DialogResult = DialogResult.OK });
+                var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+                dialog.AcceptButton = ok;
+                buttons.Controls.Add(ok);
                 buttons.Controls.Add(new Button { Tag = "Refresh", DialogResult = DialogResult.Retry });
                 buttons.Controls.Add(new Button { Tag = "Cancel", DialogResult = DialogResult.Cancel });
                 dialog.Controls.Add(new PictureBox { Image = qrImage, Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom });

@@ -31,11 +31,7 @@ public sealed class WhatsAppWeb : IDisposable
     public void Dispose() => _server.Dispose();
 }
 
-[CollectionDefinition("WhatsApp Web")]
-public class WhatsAppWebCollection : ICollectionFixture<WhatsAppWeb> { }
-
-[Collection("WhatsApp Web")]
-public class WhatsAppAutomationTests : IDisposable
+public class WhatsAppAutomationTests : IClassFixture<WhatsAppWeb>, IDisposable
 {
     private readonly WhatsAppWeb _web;
     private readonly string _profile = Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid());

@@ -36,9 +36,10 @@ public class WhatsAppDesktopAutomationTests : IDisposable
     [Fact]
     public async Task StartSendAndStop()
     {
+        int others = AppiumProcesses().Length;
         await _automation.StartAutomation(null, false);
         Assert.Equal(AutomationState.Running, _automation.CurrentState);
-        Assert.Single(AppiumProcesses());
+        Assert.Equal(others + 1, AppiumProcesses().Length);
 
         Assert.True(await _automation.SendWhatsAppMessage("201000000020", "Entry 5 posted"));
         Assert.Equal("{\"phone\":\"201000000020\",\"text\":\"Entry 5 posted\"}", File.ReadAllText(_messages).Trim());
@@ -48,7 +49,7 @@ public class WhatsAppDesktopAutomationTests : IDisposable
 
         _automation.StopAutomation();
         Assert.Equal(AutomationState.Stopped, _automation.CurrentState);
-        Assert.Empty(AppiumProcesses());
+        Assert.Equal(others, AppiumProcesses().Length);
     }
 
     private static string[] AppiumProcesses()

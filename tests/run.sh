@@ -8,7 +8,10 @@ dotnet build tests/WhatsAppClientApp.Tests.csproj
 out=tests/bin/Debug/net48
 bash stubs/chrome-install.sh "$out/Drivers"
 run=(xvfb-run -a -s "-screen 0 1024x768x24" mono "$out/xunit.console.exe" "$out/WhatsAppClientApp.Tests.dll")
-if [ "$(id -u)" = 0 ]; then
-    exec unshare --user --map-user=1000 --map-group=1000 "${run[@]}"
-fi
-exec "${run[@]}"
+if [ "$(id -u)" = 0 ]; then run=(unshare --user --map-user=1000 --map-group=1000 "${run[@]}"); fi
+status=0
+"${run[@]}" || status=$?
+# A failed test may leave its browser behind.
+pkill -f "$PWD/$out/Drivers/chromedriver" || true
+pkill -f -- "--user-data-dir=${TMPDIR:-/tmp}/profile-" || true
+exit $status
