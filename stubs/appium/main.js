@@ -1,10 +1,11 @@
 // Stand-in for an Appium server with WhatsApp Desktop for Windows behind it, neither of which can
 // run here. AppiumServiceBuilder starts it when APPIUM_BINARY_PATH names this file
 // (node main.js --address A --port P). It answers the W3C WebDriver calls that the program makes
-// and keeps the app's state: typing a plain phone number into "Search or start new chat" lists
-// that chat in the chat list, clicking it opens the chat, and text typed into "Type a message" is
-// sent with "Send" and recorded as a JSON line {phone, text} in the file that
-// WHATSAPP_DESKTOP_MESSAGES names (else whatsapp-desktop-messages.jsonl in the current folder).
+// and keeps the app's state: typing into "Search or start new chat" lists the chats whose number
+// holds the text, then, for a plain phone number that has no chat yet, a new one; clicking a listed
+// chat opens it, and text typed into "Type a message" is sent with "Send" and recorded as a JSON
+// line {phone, text} in the file that WHATSAPP_DESKTOP_MESSAGES names (else
+// whatsapp-desktop-messages.jsonl in the current folder).
 'use strict';
 const http = require('http');
 const fs = require('fs');
@@ -16,11 +17,25 @@ const port = Number(option('--port', 4723));
 const messagesFile = process.env.WHATSAPP_DESKTOP_MESSAGES || 'whatsapp-desktop-messages.jsonl';
 const ELEMENT = 'element-6066-11e4-a52e-4f735466cecf';
 const sessions = new Map();
+const chats = []; // the app's chats, newest first
 
-// The elements of the app's window, each found while its condition holds.
+function listed(app) {
+  const found = chats.filter(chat => app.search !== '' && chat.includes(app.search));
+  if (/^\+?\d{6,15}$/.test(app.search) && !chats.includes(app.search)) found.push(app.search);
+  return found;
+}
+
+// The chat list's items, found by //*[@Name='Chat list'][count(*)=N]/*[I] (the count optional).
+function listedAt(app, xpath) {
+  const match = /^\/\/\*\[@Name='Chat list'\](?:\[count\(\*\)=(\d+)\])?\/\*\[(\d+)\]$/.exec(xpath);
+  const list = listed(app);
+  return match && (!match[1] || list.length === Number(match[1])) ? list[match[2] - 1] : undefined;
+}
+
+// The elements of the app's window, each found while its condition holds; a chat's id is
+// 'chat-' and its number.
 const elements = {
   search: { accessibilityId: 'Search or start new chat', shown: () => true },
-  chat: { xpath: "//*[@Name='Chat list']/*[1]", shown: app => /^\+?\d{6,15}$/.test(app.search) },
   compose: { accessibilityId: 'Type a message', shown: app => app.chat !== null },
   send: { accessibilityId: 'Send', shown: app => app.chat !== null && app.compose !== '' },
 };
@@ -29,10 +44,12 @@ function act(app, id, action, text) {
   if (action === 'value') {
     if (id === 'search') { app.search += text; app.chat = null; }
     if (id === 'compose') app.compose += text;
-  } else if (id === 'chat') {
-    app.chat = app.search;
+  } else if (id.startsWith('chat-')) {
+    app.chat = id.slice(5);
   } else if (id === 'send') {
     fs.appendFileSync(messagesFile, JSON.stringify({ phone: app.chat, text: app.compose }) + '\n');
+    if (chats.includes(app.chat)) chats.splice(chats.indexOf(app.chat), 1);
+    chats.unshift(app.chat);
     app.compose = '';
   } else if (id === 'search') {
     app.search = '';
@@ -72,12 +89,16 @@ http.createServer((req, res) => {
     if (!command && req.method === 'DELETE') { sessions.delete(sessionId); return reply(res, 200, null); }
     if (command === 'timeouts') return reply(res, 200, null);
     if (command === 'element' && !id) {
-      const key = data.using === 'accessibility id' ? 'accessibilityId' : data.using;
-      const found = Object.keys(elements).find(name => elements[name][key] === data.value && elements[name].shown(app));
+      const chat = data.using === 'xpath' ? listedAt(app, data.value) : undefined;
+      const found = chat !== undefined ? 'chat-' + chat : Object.keys(elements).find(name =>
+        elements[name].accessibilityId === data.value && data.using === 'accessibility id' && elements[name].shown(app));
       return found ? reply(res, 200, { [ELEMENT]: found }) : error(res, 404, 'no such element', `No element ${data.using} ${data.value}`);
     }
-    if (command === 'element' && elements[id]) {
-      if (!elements[id].shown(app)) return error(res, 404, 'stale element reference', `${id} is gone`);
+    if (command === 'element' && id) {
+      const chat = id.startsWith('chat-') ? id.slice(5) : undefined;
+      if (chat !== undefined ? !listed(app).includes(chat) : !(elements[id] && elements[id].shown(app))) {
+        return error(res, 404, 'stale element reference', `${id} is gone`);
+      }
       if (action === 'displayed' || action === 'enabled') return reply(res, 200, true);
       act(app, id, action, data.text);
       return reply(res, 200, null);
