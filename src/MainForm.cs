@@ -123,7 +123,7 @@ namespace WhatsAppClientApp
             {
                 string id = message.ID.ToString();
                 var info = await dbConnector.GetMessageInfoById(id);
-                if (await automation.SendWhatsAppMessage(info["PhoneNumber"].ToString(), info["MessageText"].ToString()))
+                if (info != null && await automation.SendWhatsAppMessage(info["PhoneNumber"].ToString(), info["MessageText"].ToString()))
                     await dbConnector.SetMessageAsSent(id);
                 else
                     await dbConnector.IncrementMessageTryCount(id);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -74,9 +75,27 @@ public class SqlDbConnectorTests
     public async Task InstallRunsAgainOnTheNextStartAndKeepsRows()
     {
         _db.Insert("Entries", 7, "E-" + Guid.NewGuid(), "201000000009");
-        typeof(SqlDbConnector).GetField("_isDatabaseInitialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        NextStart();
 
         _db.Install();
         Assert.Single(await _db.Connector.GetPendingMessages());
+    }
+
+    [Fact]
+    public async Task AQueryOnANewDatabaseWaitsForTheInstall()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        using (var server = new StandIn("dotnet", "{1}/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll {0} " + file))
+        {
+            NextStart();
+            var connector = new SqlDbConnector($"Data Source=127.0.0.1,{server.Port};Initial Catalog=ERP;User ID=sa;Password=sa");
+            Assert.Empty(await connector.GetPendingMessages());
+        }
+        File.Delete(file);
+    }
+
+    private static void NextStart()
+    {
+        typeof(SqlDbConnector).GetField("_isDatabaseInitialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 }

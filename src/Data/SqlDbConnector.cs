@@ -22,13 +22,17 @@ namespace WhatsAppClientApp.Classes.Data
         /// has been handled, even if that script was rolled back.
         /// </summary>
         private static bool _isDatabaseInitialized = false;
+        /// <summary>
+        /// This connector's run of the install script; every query awaits it first.
+        /// </summary>
+        private readonly Task _initialization;
 
         public SqlDbConnector(string connectionString)
         {
             _connectionString = connectionString;
-            // InitializeDatabase is async void, so the constructor returns before the script
-            // finishes. Its exceptions never reach the caller.
-            InitializeDatabase();
+            // The constructor returns before the script finishes; the queries await it, so none
+            // runs before the tables and the procedure exist.
+            _initialization = InitializeDatabase();
         }
 
         private static bool IsSafeCodeList(string codes)
@@ -38,7 +42,7 @@ namespace WhatsAppClientApp.Classes.Data
             return !string.IsNullOrEmpty(codes) && Regex.IsMatch(codes, @"^[0-9,\s]+$");
         }
 
-        private async void InitializeDatabase()
+        private async Task InitializeDatabase()
         {
             // The flag is checked and then set after awaits, so two connectors created close
             // together can both run the script.
@@ -114,6 +118,7 @@ namespace WhatsAppClientApp.Classes.Data
 
         public async Task<List<MAPostOutBox>> GetPendingMessages(int batchSize = 30)
         {
+            await _initialization;
             var messages = new List<MAPostOutBox>();
             // Only rows that are neither sent nor skipped are read, ordered by Seq, so the oldest
             // are sent first. TOP is parameterized, so a batchSize of 0 returns an empty list.
@@ -149,6 +154,7 @@ namespace WhatsAppClientApp.Classes.Data
 
         public async Task<DataRow> GetMessageInfoById(string messageId)
         {
+            await _initialization;
             string query = "EXEC spMAPostGetByID @pID";
 
             using (SqlConnection connection = new SqlConnection(_connectionString))
@@ -166,8 +172,8 @@ namespace WhatsAppClientApp.Classes.Data
                 // and is left open.
                 dataAdapter.Fill(dataTable);
 
-                // Rows[0] throws IndexOutOfRangeException when the procedure returns no rows.
-                return dataTable.Rows[0];
+                // null when the procedure returns no rows, as when the document is gone.
+                return dataTable.Rows.Count > 0 ? dataTable.Rows[0] : null;
             }
         }
 
@@ -188,6 +194,7 @@ namespace WhatsAppClientApp.Classes.Data
 
         private async Task<bool> ExecuteNonQueryAsync(string query, params SqlParameter[] parameters)
         {
+            await _initialization;
             using (SqlConnection connection = new SqlConnection(_connectionString))
             {
                 SqlCommand command = new SqlCommand(query, connection);
