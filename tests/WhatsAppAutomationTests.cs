@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WhatsAppClientApp.Classes.Core;
@@ -79,6 +81,29 @@ public class WhatsAppAutomationTests : IClassFixture<WhatsAppWeb>, IDisposable
 
         Assert.False(await _automation.SendWhatsAppMessage("not-a-number", "Invoice 78"));
         Assert.DoesNotContain("Invoice 78", _web.Messages());
+
+        // With send button XPaths that find nothing, the message stays in the compose box unsent.
+        var settings = AppSettings();
+        settings.Add("SendButtonXPathPrimary", "//button[@aria-label='Nothing']");
+        settings.Add("SendButtonXPathFallback", "//button[@aria-label='Nothing']");
+        try
+        {
+            Assert.False(await _automation.SendWhatsAppMessage("201000000011", "Invoice 79"));
+        }
+        finally
+        {
+            settings.Remove("SendButtonXPathPrimary");
+            settings.Remove("SendButtonXPathFallback");
+        }
+        Assert.DoesNotContain("Invoice 79", _web.Messages());
+    }
+
+    /// <summary>The appSettings that ConfigurationManager serves, as Mono keeps them in memory.</summary>
+    private static KeyValueConfigurationCollection AppSettings()
+    {
+        object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+        return configuration.AppSettings.Settings;
     }
 
     [Fact]

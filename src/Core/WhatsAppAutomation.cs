@@ -156,9 +156,9 @@ namespace WhatsAppClientApp.Classes.Core
                 string versionedDriversDir = Path.Combine(driversDir, chromeVersion);
                 string versionedDriverPath = Path.Combine(versionedDriversDir, "chromedriver.exe");
 
-                // The unversioned driver wins even when it was fetched for an older Chrome; a
-                // stale copy there is still used, and the versioned folder and the download are
-                // not tried.
+                // The unversioned driver is one placed there by hand and wins; a downloaded one
+                // goes to the versioned folder, so after a Chrome update a matching driver is
+                // downloaded.
                 if (File.Exists(chromedriverPath))
                 {
                     AppLogger.Info("Using ChromeDriver from: " + chromedriverPath);
@@ -189,14 +189,14 @@ namespace WhatsAppClientApp.Classes.Core
                         string downloadedPath = new DriverManager(tempDownloadDir)
                             .SetUpDriver(new ChromeConfig(), VersionResolveStrategy.MatchingBrowser);
 
-                        // Ensure the Drivers folder exists and copy the driver there permanently
-                        Directory.CreateDirectory(driversDir);
-                        // Copied to the unversioned path, so later runs take the first branch and
-                        // skip the download.
-                        File.Copy(downloadedPath, chromedriverPath, overwrite: true);
+                        // Ensure the versioned Drivers folder exists and copy the driver there permanently
+                        Directory.CreateDirectory(versionedDriversDir);
+                        // Copied to the versioned path, so later runs on this Chrome version take
+                        // the second branch and skip the download.
+                        File.Copy(downloadedPath, versionedDriverPath, overwrite: true);
 
-                        AppLogger.Info("ChromeDriver downloaded and moved to: " + chromedriverPath);
-                        _service = ChromeDriverService.CreateDefaultService(driversDir);
+                        AppLogger.Info("ChromeDriver downloaded and moved to: " + versionedDriverPath);
+                        _service = ChromeDriverService.CreateDefaultService(versionedDriversDir);
 
                         // Clean up temp directory silently
                         try { Directory.Delete(tempDownloadDir, recursive: true); } catch { }
@@ -391,6 +391,10 @@ namespace WhatsAppClientApp.Classes.Core
                         }
                         catch (Exception qrEx)
                         {
+                            // A stop from the UI thread cleared the driver under this loop: that
+                            // ends the login and is no error.
+                            if (_currentState == AutomationState.Stopped)
+                                return;
                             AppLogger.LogException(qrEx, "Error getting QR code.");
                             // Only ask user on unexpected exceptions (these are genuine errors)
                             if (MessageBox.Show("Failed to capture QR code. Retry?", "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Cancel)
@@ -500,8 +504,9 @@ namespace WhatsAppClientApp.Classes.Core
                         {
                             try
                             {
-                                // Search #main panel for the matching message bubble anchoring to our unique message
-                                return d.FindElement(By.Id("main")).Text.Contains(uniqueIdentifier);
+                                // Search #main panel for the matching message bubble anchoring to our unique message,
+                                // outside the footer's compose box, which the send URL fills with the same token
+                                return d.FindElement(By.XPath($"//div[@id='main']//*[not(ancestor-or-self::footer)][text()[contains(., '{uniqueIdentifier}')]]")).Text.Contains(uniqueIdentifier);
                             }
                             catch (StaleElementReferenceException)
                             {
