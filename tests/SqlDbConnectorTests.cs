@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -84,14 +83,11 @@ public class SqlDbConnectorTests
     [Fact]
     public async Task AQueryOnANewDatabaseWaitsForTheInstall()
     {
-        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-        using (var server = new StandIn("dotnet", "{1}/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll {0} " + file))
+        using (var fresh = new Database(install: false))
         {
             NextStart();
-            var connector = new SqlDbConnector($"Data Source=127.0.0.1,{server.Port};Initial Catalog=ERP;User ID=sa;Password=sa");
-            Assert.Empty(await connector.GetPendingMessages());
+            Assert.Empty(await new SqlDbConnector(fresh.ConnectionString).GetPendingMessages());
         }
-        File.Delete(file);
     }
 
     private static void NextStart()

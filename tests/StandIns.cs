@@ -56,11 +56,14 @@ public sealed class Database : IDisposable
     public string ConnectionString { get; }
     public SqlDbConnector Connector { get; private set; }
 
-    public Database()
+    public Database() : this(true) { }
+
+    /// <summary>Without install, the program's objects are not there yet.</summary>
+    internal Database(bool install)
     {
         _server = new StandIn("dotnet", "{1}/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll {0} " + _file);
         ConnectionString = $"Data Source=127.0.0.1,{_server.Port};Initial Catalog=ERP;User ID=sa;Password=sa";
-        Install();
+        if (install) Install();
     }
 
     public void Install()
