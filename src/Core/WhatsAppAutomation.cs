@@ -449,9 +449,9 @@ namespace WhatsAppClientApp.Classes.Core
                 // Stamp a unique timestamp token at the end of the message body so the
                 // sent message can be found in the chat panel afterwards.
                 string uniqueIdentifier = "##" + DateTime.Now.ToString("yyyyMMddHHmmss") + "##";
-                string encryptedMessage = message + " \n" + uniqueIdentifier;
+                string messageWithIdentifier = message + " \n" + uniqueIdentifier;
                 // The phone number goes into the URL as given; the message and token are escaped.
-                string url = $"{SettingsManager.WhatsAppWebUrl}/send?phone={phoneNumber}&text=" + Uri.EscapeDataString(encryptedMessage);
+                string url = $"{SettingsManager.WhatsAppWebUrl}/send?phone={phoneNumber}&text=" + Uri.EscapeDataString(messageWithIdentifier);
 
                 _driver.Navigate().GoToUrl(url);
 
